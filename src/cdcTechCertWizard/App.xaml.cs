@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace cdcTechCertWizard
+{
+    public partial class App : Application
+    {
+    }
+}
