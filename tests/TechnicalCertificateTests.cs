@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using com.dalnerix.cdc;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
+using Xunit;
+
+namespace com.dalnerix.cdc.Tests
+{
+    /// <summary>
+    /// The wizard's jobs, called on TechnicalCertificate as MainWindow calls them. Mono keeps the
+    /// CurrentUser stores and key containers under XDG_CONFIG_HOME, so each run gets its own.
+    /// </summary>
+    public class TechnicalCertificateTests
+    {
+        private static readonly AsymmetricCipherKeyPair caKeys;
+        private static readonly Org.BouncyCastle.X509.X509Certificate caCert;
+
+        static TechnicalCertificateTests()
+        {
+            string config = Path.Combine(Path.GetTempPath(), "cdc-tests-" + Guid.NewGuid());
+            Directory.CreateDirectory(config);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+            // The stores that Windows always has; AddressBook is left out to stay missing.
+            foreach (var name in new[] { StoreName.My, StoreName.Root, StoreName.CertificateAuthority })
+            {
+                new X509Store(name, StoreLocation.CurrentUser).Open(OpenFlags.ReadWrite);
+            }
+            var keyGen = new RsaKeyPairGenerator();
+            keyGen.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
+            caKeys = keyGen.GenerateKeyPair();
+            caCert = Issue(new X509Name("CN=Test CA"), caKeys.Public);
+        }
+
+        private static Org.BouncyCastle.X509.X509Certificate Issue(X509Name subject, AsymmetricKeyParameter publicKey)
+        {
+            var gen = new X509V3CertificateGenerator();
+            gen.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
+            gen.SetIssuerDN(new X509Name("CN=Test CA"));
+            gen.SetSubjectDN(subject);
+            gen.SetPublicKey(publicKey);
+            gen.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            gen.SetNotAfter(DateTime.UtcNow.AddDays(365));
+            return gen.Generate(new Asn1SignatureFactory("SHA256WITHRSA", caKeys.Private));
+        }
+
+        /// <summary>The CA's answer to a PEM request, as PEM text.</summary>
+        private static string SignRequest(string csrPem)
+        {
+            var info = ReadRequest(csrPem).GetCertificationRequestInfo();
+            var cert = Issue(info.Subject, PublicKeyFactory.CreateKey(info.SubjectPublicKeyInfo));
+            var text = new StringWriter();
+            var pw = new PemWriter(text);
+            pw.WriteObject(cert);
+            pw.Writer.Flush();
+            return text.ToString();
+        }
+
+        private static Pkcs10CertificationRequest ReadRequest(string csrPem)
+        {
+            return (Pkcs10CertificationRequest)new PemReader(new StringReader(csrPem)).ReadObject();
+        }
+
+        private static TechnicalCertificate Accepted(string id)
+        {
+            var userCert = new TechnicalCertificate(2048);
+            userCert.acceptResponse(SignRequest(userCert.prepareCsr(id)));
+            return userCert;
+        }
+
+        [Fact]
+        public void RequestIsSignedPkcs10ForUserId()
+        {
+            var csr = ReadRequest(new TechnicalCertificate(2048).prepareCsr("jan.kowalski"));
+
+            Assert.Equal("CN=jan.kowalski", csr.GetCertificationRequestInfo().Subject.ToString());
+            Assert.True(csr.Verify());
+        }
+    }
+}
