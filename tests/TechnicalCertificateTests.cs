@@ -85,5 +85,58 @@ namespace com.dalnerix.cdc.Tests
             Assert.Equal("CN=jan.kowalski", csr.GetCertificationRequestInfo().Subject.ToString());
             Assert.True(csr.Verify());
         }
+
+        [Fact]
+        public void AcceptAttachesKeyToIssuedCertificateOnly()
+        {
+            var userCert = new TechnicalCertificate(2048);
+            string csrPem = userCert.prepareCsr("jan.kowalski");
+
+            Assert.ThrowsAny<Exception>(() => userCert.acceptResponse(csrPem));
+            Assert.Throws<CryptographicUnexpectedOperationException>(() =>
+                userCert.acceptResponse(SignRequest(new TechnicalCertificate(2048).prepareCsr("jan.kowalski"))));
+
+            var accepted = userCert.acceptResponse(SignRequest(csrPem));
+            Assert.Contains("CN=jan.kowalski", accepted.Subject);
+            Assert.True(accepted.HasPrivateKey);
+            Assert.Same(accepted, userCert.getCertificate());
+        }
+
+        [Fact]
+        public void SavedPfxOpensWithItsPassword()
+        {
+            var cert = Accepted("jan.kowalski").getCertificate();
+
+            var saved = new X509Certificate2(cert.Export(X509ContentType.Pfx, "tajne"), "tajne");
+
+            Assert.Equal(cert.Thumbprint, saved.Thumbprint);
+            Assert.True(saved.HasPrivateKey);
+        }
+
+        [Fact]
+        public void InstallAddsCertificatesOnceToExistingStores()
+        {
+            var userCert = Accepted("anna.nowak");
+            string caFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".cer");
+            File.WriteAllBytes(caFile, caCert.GetEncoded());
+
+            TechnicalCertificate.addCertToStore(caFile, StoreName.Root);
+            userCert.addCertToStore(StoreName.My, StoreLocation.CurrentUser);
+            userCert.addCertToStore(StoreName.My, StoreLocation.CurrentUser);
+
+            Assert.Equal(1, Count(StoreName.Root, new X509Certificate2(caFile).Thumbprint));
+            Assert.Equal(1, Count(StoreName.My, userCert.getCertificate().Thumbprint));
+            Assert.ThrowsAny<CryptographicException>(() =>
+                userCert.addCertToStore(StoreName.AddressBook, StoreLocation.CurrentUser));
+        }
+
+        private static int Count(StoreName name, string thumbprint)
+        {
+            var store = new X509Store(name, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadOnly);
+            int count = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false).Count;
+            store.Close();
+            return count;
+        }
     }
 }

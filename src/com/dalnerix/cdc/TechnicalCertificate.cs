@@ -73,10 +73,13 @@ namespace com.dalnerix.cdc
             // makes this cast throw, which the caller reports as an invalid file.
             Org.BouncyCastle.X509.X509Certificate cert = (Org.BouncyCastle.X509.X509Certificate)reader.ReadObject();
 
-            certificate = new X509Certificate2(DotNetUtilities.ToX509Certificate(cert));
-            // The private key is attached without checking that it matches the certificate's
-            // public key.
-            certificate.PrivateKey = rsaProvider;
+            // The private key is attached only to a certificate issued for this instance's key.
+            if (!cert.GetPublicKey().Equals(keyPair.Public))
+            {
+                throw new CryptographicUnexpectedOperationException(
+                    "klucz publiczny certyfikatu nie odpowiada kluczowi żądania");
+            }
+            certificate = new X509Certificate2(DotNetUtilities.ToX509Certificate(cert)).CopyWithPrivateKey(rsaProvider);
             return certificate;
         }
 
@@ -109,7 +112,7 @@ namespace com.dalnerix.cdc
             if (cert.HasPrivateKey)
             {
                 exported = cert.Export(X509ContentType.Pfx, "");
-                cert.Import(exported, "", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+                cert = new X509Certificate2(exported, "", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
             }
             X509Store store = new X509Store(storeName, storeLocation);
             // OpenExistingOnly makes this throw if the store does not already exist instead of
