@@ -161,7 +161,7 @@ namespace cdcTechCertWizard
         {
             // Guards again on drop because the enter check does not cover every drag source.
             string[] fileNames = (string[])e.Data.GetData(DataFormats.FileDrop, true);
-            if ((fileNames.Length == 1) && File.Exists(fileNames[0]))
+            if ((fileNames != null) && (fileNames.Length == 1) && File.Exists(fileNames[0]))
             {
                 responseFilePath.Text = fileNames[0];
             }
