@@ -67,13 +67,19 @@ namespace cdcTechCertWizard
 
         /// <summary>
         /// Runs back on the UI thread. If the worker failed, threadedCsr is left as it was, and it
-        /// is null if the request did not verify.
+        /// is null if the request did not verify; either way the wizard stays on this page.
         /// </summary>
         private void generateCsrCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             Cursor = Cursors.Arrow;
             generateCsr.IsEnabled = true;
             cdcUserId.IsEnabled = true;
+            if (e.Error != null || threadedCsr == null)
+            {
+                MessageBox.Show(this, "Nie udało się wygenerować żądania wydania certyfikatu", "Błąd",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             csrPage.IsSelected = true;
             csr.Text = threadedCsr;
             csr.SelectAll();
@@ -105,7 +111,7 @@ namespace cdcTechCertWizard
         private void copyCsr_Click(object sender, RoutedEventArgs e)
         {
             // Copies the same text that was shown and saved, not the contents of the text box.
-            Clipboard.SetText(threadedCsr);
+            if (threadedCsr != null) Clipboard.SetText(threadedCsr);
         }
 
         private void goToResponse_Click(object sender, RoutedEventArgs e)
@@ -217,6 +223,7 @@ namespace cdcTechCertWizard
 
         private void saveCert_Click(object sender, RoutedEventArgs e)
         {
+            if (userCert == null || userCert.getCertificate() == null) return;
             saveFileDialog = new Microsoft.Win32.SaveFileDialog();
             saveFileDialog.DefaultExt = ".pfx";
             saveFileDialog.Filter = "Certyfikat (*.pfx, *.p12)|*.pfx;*.p12|Wszystkie pliki (*.*)|*.*";
@@ -242,6 +249,7 @@ namespace cdcTechCertWizard
 
         private void addCert_Click(object sender, RoutedEventArgs e)
         {
+            if (userCert == null || userCert.getCertificate() == null) return;
             // Authority certificates are installed before the user certificate; the folders are
             // resolved against the working directory, not the executable's folder.
             AddCertsFromDirToStore("root", StoreName.Root);
