@@ -115,16 +115,22 @@ namespace com.dalnerix.cdc
                 cert = new X509Certificate2(exported, "", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
             }
             X509Store store = new X509Store(storeName, storeLocation);
-            // OpenExistingOnly makes this throw if the store does not already exist instead of
-            // creating it.
-            store.Open(OpenFlags.ReadWrite | OpenFlags.OpenExistingOnly);
-            // Adding is skipped when a certificate with the same thumbprint is already present, so
-            // repeated installs do not create duplicates.
-            if (store.Certificates.Find(X509FindType.FindByThumbprint, cert.Thumbprint, false).Count == 0)
-            { 
-                store.Add(cert);
+            try
+            {
+                // OpenExistingOnly makes this throw if the store does not already exist instead of
+                // creating it.
+                store.Open(OpenFlags.ReadWrite | OpenFlags.OpenExistingOnly);
+                // Adding is skipped when a certificate with the same thumbprint is already present,
+                // so repeated installs do not create duplicates.
+                if (store.Certificates.Find(X509FindType.FindByThumbprint, cert.Thumbprint, false).Count == 0)
+                { 
+                    store.Add(cert);
+                }
             }
-            store.Close();
+            finally
+            {
+                store.Close();
+            }
         }
     }
 }
