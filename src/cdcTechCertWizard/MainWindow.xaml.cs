@@ -266,10 +266,10 @@ namespace cdcTechCertWizard
         {
             // A missing folder is skipped silently, and every file in it is treated as a
             // certificate.
-            string certDir = System.IO.Directory.GetCurrentDirectory() + "\\" + subdir;
-            if (System.IO.Directory.Exists(certDir))
+            string certDir = Directory.GetCurrentDirectory() + "\\" + subdir;
+            if (Directory.Exists(certDir))
             {
-                foreach (string file in System.IO.Directory.EnumerateFiles(certDir))
+                foreach (string file in Directory.EnumerateFiles(certDir))
                 {
                     TechnicalCertificate.addCertToStore(file, storeName);
                 }

@@ -65,7 +65,7 @@ namespace com.dalnerix.cdc
             var rsaProvider = new RSACryptoServiceProvider(cspparams);
             rsaProvider.PersistKeyInCsp = true;
             var privateKeyParams = DotNetUtilities.ToRSAParameters(
-                (Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters) keyPair.Private);
+                (RsaPrivateCrtKeyParameters) keyPair.Private);
             rsaProvider.ImportParameters(privateKeyParams);
 
             PemReader reader = new PemReader(new StringReader(certResponse));
